@@ -148,9 +148,9 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         String fileName = filePath;
         Int32 nIndex;
 
-        // Only a backslash counts as a separator. "C:\data\a.zip" gives "a.zip", while "a.zip" or
-        // "data/a.zip" is used whole.
-        nIndex = filePath.LastIndexOf('\\');
+        // A backslash or a slash counts as a separator, so "C:\data\a.zip" and "/data/a.zip" give
+        // "a.zip", the name that the file part carries.
+        nIndex = filePath.LastIndexOfAny(new char[] { '\\', '/' });
         if (nIndex >= 0)
           fileName = filePath.Substring(nIndex + 1);
 

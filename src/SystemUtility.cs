@@ -30,6 +30,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(string.Format(URI_FORMAT_BASE_, connection_.IpAddress));
 
         req.Method = "POST";
+        // Unbuffered, the request goes out as it is written, before the reply is looked for.
+        req.AllowWriteStreamBuffering = false;
         req.ContentType = "application/x-www-form-urlencoded";
         req.Headers.Add("Accept-Encoding", "gzip, deflate");
         req.Headers.Add("Cache-Control", "no-cache");
