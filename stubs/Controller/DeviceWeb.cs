@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Controller {
@@ -42,6 +43,11 @@ namespace Controller {
       }).DisableAntiforgery();
       web_.StartAsync().Wait();
       WebPort = new Uri(web_.Urls.First()).Port;
+    }
+
+    /// <summary>Blocks until the web server is stopped, by Ctrl+C or SIGTERM.</summary>
+    public void WaitForShutdown() {
+      web_.WaitForShutdown();
     }
 
     /// <summary>Runs each method_invocation field of the form, in order.</summary>

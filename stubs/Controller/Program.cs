@@ -17,19 +17,29 @@ namespace Controller {
       device.Start(Int32.Parse(args[1]), Int32.Parse(args[2]));
       Console.WriteLine("controller stand-in: web port {0}, message port {1}, root {2}",
                         device.WebPort, device.MessagePort, device.Root);
+      System.Threading.Thread input = new System.Threading.Thread(() => ReadInput(device));
+      input.IsBackground = true;
+      input.Start();
+      // Serves until Ctrl+C or SIGTERM, also after standard input ends.
+      device.WaitForShutdown();
+      return 0;
+    }
+
+    /// <summary>Takes "ai ID VALUE" lines until standard input ends.</summary>
+    private static void ReadInput(Device device) {
       String line;
       while ((line = Console.ReadLine()) != null) {
         String[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 3 && words[0] == "ai") {
-          String error = device.SetAnalogInput(UInt64.Parse(words[1]), Double.Parse(words[2], CultureInfo.InvariantCulture));
+        UInt64 id;
+        double val;
+        if (words.Length == 3 && words[0] == "ai" && UInt64.TryParse(words[1], out id) &&
+            Double.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out val)) {
+          String error = device.SetAnalogInput(id, val);
           Console.WriteLine(error ?? "ok");
         } else if (words.Length > 0) {
           Console.WriteLine("usage: ai ID VALUE");
         };
       };
-      // Without standard input the stand-in keeps serving until it is stopped.
-      System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
-      return 0;
     }
   }
 }
