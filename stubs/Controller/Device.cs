@@ -49,7 +49,7 @@ namespace Controller {
         };
         analogInputs_[id] = val;
         foreach (Client client in clients_) {
-          foreach (KeyValuePair<String, UInt64[]> sub in client.aiSubs.Where(s => s.Value[0] == id)) {
+          foreach (KeyValuePair<String, UInt64> sub in client.aiSubs.Where(s => s.Value == id)) {
             client.Write("event", sub.Key, new XElement("AnalogInputEvent", new XElement("id", id),
                                                            new XElement("val", XmlConvert.ToString(val))));
           };
@@ -129,7 +129,7 @@ namespace Controller {
       case "AnalogInput.readAnalogInput":
         return new XElement("readAnalogInputReply", new XElement("val", XmlConvert.ToString(analogInputs_[id])));
       case "AnalogInput.subscribeAnalogInputEvent":
-        client.aiSubs[sub] = new UInt64[] { id };
+        client.aiSubs[sub] = id;
         return new XElement("ackReply");
       case "AnalogInput.unsubscribeAnalogInputEvent":
         return client.aiSubs.Remove(sub) ? new XElement("ackReply") : Error("no subscription " + sub);
@@ -154,7 +154,7 @@ namespace Controller {
     private class Client {
       public Client(TcpClient c) { tcp = c; }
       public TcpClient tcp;
-      public Dictionary<String, UInt64[]> aiSubs = new Dictionary<String, UInt64[]>();
+      public Dictionary<String, UInt64> aiSubs = new Dictionary<String, UInt64>();
       public Dictionary<String, UInt64[]> loSubs = new Dictionary<String, UInt64[]>();
 
       /// <summary>Send content wrapped in a reply or event element, ended by a zero byte.</summary>

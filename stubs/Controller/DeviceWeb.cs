@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -26,7 +25,7 @@ namespace Controller {
       web_ = builder.Build();
       web_.Urls.Add("http://127.0.0.1:" + port);
       web_.MapPost("/post/{**path}", async (HttpContext context, String path) => {
-        await RunMethods(context.Request);
+        RunMethods(await context.Request.ReadFormAsync());
         String file = Path.Combine(Root, "ramdisk", "www", path);
         return File.Exists(file) ? Results.File(file, "application/zip") : Results.Text("OK");
       });
@@ -38,7 +37,7 @@ namespace Controller {
             await upload.CopyToAsync(file);
           }
         };
-        await RunMethods(context.Request);
+        RunMethods(form);
         return Results.Text("OK");
       }).DisableAntiforgery();
       web_.StartAsync().Wait();
@@ -51,8 +50,7 @@ namespace Controller {
     }
 
     /// <summary>Runs each method_invocation field of the form, in order.</summary>
-    private async Task RunMethods(HttpRequest request) {
-      IFormCollection form = await request.ReadFormAsync();
+    private void RunMethods(IFormCollection form) {
       foreach (String invocation in form["method_invocation"]) {
         XElement call = XDocument.Parse(invocation.Trim()).Root;
         String[] values = call.Elements().Select(e => e.Value.Trim()).ToArray();
