@@ -1,8 +1,8 @@
 /*
  * Resets the controller's system memory by posting a form to its web server instead of sending a
  * Connection message. InitializeSRAM calls PostInitializeSRAM, which builds the request from the
- * connection's IP address, writes the body and reads the reply as text. Failures come back as the
- * exception message rather than being thrown, and InitializeSRAM discards that text.
+ * connection's IP address, writes the body and reads the reply as text. Failures are thrown to the
+ * caller, and InitializeSRAM discards the reply text.
  */
 using System;
 using System.Text;
@@ -55,24 +55,24 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         req.ContentType = "";
         req.KeepAlive = true;
 
-        // The reply is read only when HaveResponse is true; otherwise an empty string is returned.
+        // The reply is waited for first, so HaveResponse is true once the device has answered.
+        System.Net.HttpWebResponse rsp = (System.Net.HttpWebResponse)req.GetResponse();
         if (req.HaveResponse) {
-          System.Net.HttpWebResponse rsp = (System.Net.HttpWebResponse)req.GetResponse();
-
           // Get response from WebServer
           System.IO.StreamReader sr = new System.IO.StreamReader(rsp.GetResponseStream());
 
           string ret = (sr.ReadToEnd());
+          sr.Close();
 
           return ret;
         } else {
           return "";
         }
-      } catch (System.Net.WebException exp) {
-        // Neither catch rethrows, so callers never see an exception from this method.
-        return exp.Message;
-      } catch (Exception exp) {
-        return exp.Message;
+      } catch (System.Net.WebException) {
+        // Both catches rethrow, so a failed post reaches the caller as its exception.
+        throw;
+      } catch (Exception) {
+        throw;
       }
     }
 
