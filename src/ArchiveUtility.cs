@@ -4,8 +4,8 @@
  * response body to a local file. InstallArchive uploads a local zip in a multipart body together
  * with clean, unpack and delete method calls, while the clean and delete operations send method
  * parts only. HttpUtility builds the multipart pieces, and its boundary is refreshed at the start
- * of each of these requests. The Post methods return the reply text or an exception message, and
- * the public methods do not pass it on.
+ * of each of these requests. The Post methods return the reply text, which the public methods do
+ * not pass on, and throw a failed request to the caller.
  */
 using System;
 using System.IO;
@@ -32,16 +32,18 @@ namespace Ixbeza.IEC61131.RMI.Modules {
     private Util.Connection connection_;
 
     public void InstallArchive(string filePath) {
-      // The reply or error text returned by PostInstallArchive is not passed to the caller.
+      // The reply text returned by PostInstallArchive is not passed to the caller.
       PostInstallArchive(filePath);
     }
 
     public void CreateArchive(String filePath) {
-      // A null response means the request failed, and then no local file is created. The bool
-      // returned by WriteArchiveFromController is not used.
+      // A failed request throws, and then no local file is created. A failed download or write
+      // is thrown as well.
       HttpWebResponse response = PostCreateArchive();
       if (response != null) {
-        WriteArchiveFromController(filePath, response);
+        if (!WriteArchiveFromController(filePath, response)) {
+          throw new Exception("the archive could not be saved to " + filePath);
+        };
       };
     }
 
@@ -56,7 +58,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
     /// </summary>
     /// <param name="userDirectoryPath">The path of the directory containing the file(s) to delete.</param>
     public void CleanArchiveUserDirectory(string userDirectoryPath) {
-      // Only the path is sent, and the reply or error text is dropped.
+      // Only the path is sent, and the reply text is dropped.
       PostCleanUserDirectory(userDirectoryPath);
     }
 
@@ -99,18 +101,19 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         return httpResp;
       }
       catch {
-        // Any failure yields null, including an HTTP error status, which GetResponse throws as a
+        // Any failure is rethrown, including an HTTP error status, which GetResponse throws as a
         // WebException.
-        return null;
+        throw;
       };
     }
 
     protected bool WriteArchiveFromController(String filePath, HttpWebResponse response) {
       try {
-        Stream responseStream = response.GetResponseStream();
+        // The streams are closed when the method is left, also on a failure.
+        using Stream responseStream = response.GetResponseStream();
         // FileMode.Create creates the file or truncates an existing one.
-        FileStream fileStream = new FileStream(filePath, FileMode.Create);
-        BinaryReader rd = new BinaryReader(responseStream);
+        using FileStream fileStream = new FileStream(filePath, FileMode.Create);
+        using BinaryReader rd = new BinaryReader(responseStream);
 
         byte b;
         // This is the header's length. The loop copies exactly that many bytes, one at a time.
@@ -125,18 +128,18 @@ namespace Ixbeza.IEC61131.RMI.Modules {
           }
         }
         catch {
-          //We're catching the end of stream exception here, but we don't actually care...
+          // The stream ended before the header's length, or the file could not be written.
+          return false;
         };
 
-        // This step is also reached after a stream ends early, so a truncated download still
-        // returns true.
         fileStream.Flush();
         fileStream.Close();
         rd.Close();
         return true;
       }
       catch {
-        // Any failure while opening the response stream or the local file returns false.
+        // Any failure while opening the response stream or the local file, or while closing it,
+        // returns false.
         return false;
       };
     }
@@ -184,7 +187,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         // Prepare File its not loaded from the buffer but streamed directly later 
         // cannot know in advance whether whole file will be posted and therefore not in buffer
         FileInfo file = new FileInfo(filePath);
-        FileStream fileStream = file.Open(FileMode.Open, FileAccess.Read);
+        using FileStream fileStream = file.Open(FileMode.Open, FileAccess.Read);
         BinaryReader br = new BinaryReader(fileStream);
 
         // add together the length and fix the content length
@@ -217,14 +220,15 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
         String ret = (sr.ReadToEnd());
+        sr.Close();
         retStr = ret;
       }
-      catch (WebException exp) {
-        // As in the other Post methods, errors become the returned text and are not thrown.
-        retStr = exp.Message;
+      catch (WebException) {
+        // As in the other Post methods, errors are rethrown to the caller.
+        throw;
       }
-      catch (Exception exp) {
-        retStr = exp.Message;
+      catch (Exception) {
+        throw;
       };
 
       return retStr;
@@ -268,13 +272,14 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
         String ret = (sr.ReadToEnd());
+        sr.Close();
         retStr = ret;
       }
-      catch (WebException exp) {
-        retStr = exp.Message;
+      catch (WebException) {
+        throw;
       }
-      catch (Exception exp) {
-        retStr = exp.Message;
+      catch (Exception) {
+        throw;
       };
 
       return retStr;
@@ -286,8 +291,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
       try {
         // For example, path "user/archives" with files "a.zip" and "b.zip" gives
         // "<filename>../user/archives/a.zip</filename><filename>../user/archives/b.zip</filename>".
-        // An empty list sends an empty data string. A null list throws inside the try, and its
-        // message is returned.
+        // An empty list sends an empty data string. A null list throws inside the try, and that
+        // is rethrown.
         string iFileNames = "";
         foreach(string fileName in fileNameList) {
           iFileNames += string.Format("<filename>../{0}/{1}</filename>", userDirectoryPath, fileName);
@@ -323,13 +328,14 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
         String ret = (sr.ReadToEnd());
+        sr.Close();
         retStr = ret;
       }
-      catch (WebException exp) {
-        retStr = exp.Message;
+      catch (WebException) {
+        throw;
       }
-      catch (Exception exp) {
-        retStr = exp.Message;
+      catch (Exception) {
+        throw;
       };
 
       return retStr;
