@@ -9,6 +9,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Ixbeza.IEC61131.RMI.Modules;
 using Ixbeza.IEC61131.RMI.Util;
@@ -98,6 +101,10 @@ namespace Tests {
         Assert.Contains("user/a.txt", zip.Entries.Select(e => e.FullName));
         Assert.Contains("procon/p.txt", zip.Entries.Select(e => e.FullName));
       }
+      ArchiveUtility failing = new ArchiveUtility(Answering(500, 5, "error"));
+      Assert.Throws<WebException>(() => failing.CreateArchive(file));
+      ArchiveUtility truncated = new ArchiveUtility(Answering(200, 10, "PK"));
+      Assert.Throws<Exception>(() => truncated.CreateArchive(file));
     }
 
     [Fact]
@@ -115,6 +122,8 @@ namespace Tests {
       Assert.False(File.Exists(Path.Combine(f_.Root, "user/old.txt")));
       Assert.False(File.Exists(Path.Combine(f_.Root, "procon/old.txt")));
       Assert.Empty(Directory.GetFiles(Path.Combine(f_.Root, "ramdisk/upload")));
+      File.WriteAllText(file, "not a zip");
+      Assert.Throws<WebException>(() => new ArchiveUtility(f_.Connection).InstallArchive(file));
     }
 
     [Fact]
@@ -137,16 +146,35 @@ namespace Tests {
       LogicalOutput lo = new LogicalOutput(f_.Connection);
       lo.Write(9, 0x3, 0x3);
       new SystemUtility(f_.Connection).InitializeSRAM();
-      // The post is not waited for, so the reset may come a moment later.
-      for (int i = 0; i < 50 && lo.Read(9) != 0; i++) {
-        Thread.Sleep(100);
-      };
       Assert.Equal(0UL, lo.Read(9));
+      Assert.Throws<WebException>(() => new SystemUtility(Answering(500, 5, "error")).InitializeSRAM());
     }
 
     private void Write(String path, String text) {
       Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(f_.Root, path)));
       File.WriteAllText(Path.Combine(f_.Root, path), text);
+    }
+
+    /// <summary>
+    /// A Connection to the stand-in whose web server is another one: it answers one request with
+    /// the status, a Content-Length of length and the body, then drops the connection.
+    /// </summary>
+    private Connection Answering(int status, int length, String body) {
+      TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+      free.Start();
+      int port = ((IPEndPoint)free.LocalEndpoint).Port;
+      free.Stop();
+      HttpListener web = new HttpListener();
+      web.Prefixes.Add("http://127.0.0.1:" + port + "/");
+      web.Start();
+      web.GetContextAsync().ContinueWith(t => {
+        t.Result.Request.InputStream.CopyTo(Stream.Null);
+        t.Result.Response.StatusCode = status;
+        t.Result.Response.ContentLength64 = length;
+        t.Result.Response.OutputStream.Write(Encoding.ASCII.GetBytes(body));
+        t.Result.Response.Abort();
+      });
+      return new Connection("127.0.0.1:" + port, f_.Device.MessagePort);
     }
 
     /// <summary>The next count items, waiting at most five seconds for each.</summary>
