@@ -119,7 +119,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
     /// using the pub/sub design pattern.
     /// </summary>
     /// <param name="sender">The sender of the event (usually the connection).</param>
-    /// <param name="evt">The remove event from our module.</param>
+    /// <param name="evt">The remote event from our module.</param>
     protected void AnalogInputEventOccurred(Object sender, Connection.RemoteEvent evt) {
       // Remote events of any other type are ignored.
       if (evt.evt is AnalogInputEvent) {
@@ -152,8 +152,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
       };
       // Any reply that is not a MessageError is cast directly, so a reply of another type throws
       // InvalidCastException here.
-      CommTypes.ReadAnalogInputReply typedReply = ((CommTypes.ReadAnalogInputReply)reply);
-      return typedReply.val;
+      return ((CommTypes.ReadAnalogInputReply)reply).val;
     }
 
     /// <summary>

@@ -130,7 +130,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
     /// using the pub/sub design pattern.
     /// </summary>
     /// <param name="sender">The sender of the event (usually the connection).</param>
-    /// <param name="evt">The remove event from our module.</param>
+    /// <param name="evt">The remote event from our module.</param>
     protected void OutputEventOccurred(Object sender, Connection.RemoteEvent evt) {
       // Remote events of any other type are ignored.
       if (evt.evt is OutputEvent) {
@@ -160,9 +160,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
       if (reply is MessageError) {
         throw new Exception(((MessageError)reply).returned);
       };
-      CommTypes.ReadReply typedReply = ((CommTypes.ReadReply)reply);
       // This is the whole output word as the controller reports it.
-      return typedReply.val;
+      return ((CommTypes.ReadReply)reply).val;
     }
 
     /// <summary>
