@@ -97,8 +97,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
 
         // The response is returned open, and WriteArchiveFromController reads it and closes the
         // reader.
-        HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
-        return httpResp;
+        return (HttpWebResponse)httpReq.GetResponse();
       }
       catch {
         // Any failure is rethrown, including an HTTP error status, which GetResponse throws as a
@@ -191,8 +190,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         BinaryReader br = new BinaryReader(fileStream);
 
         // add together the length and fix the content length
-        long contentLength = fileData.Length + fileStream.Length + methodData.Length + boundaryData.Length;
-        req.ContentLength = contentLength;
+        req.ContentLength = fileData.Length + fileStream.Length + methodData.Length + boundaryData.Length;
 
         // send everything but the File
         Stream httpReqStream = req.GetRequestStream();
@@ -219,9 +217,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         // Get response from WebServer
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
-        String ret = (sr.ReadToEnd());
+        retStr = sr.ReadToEnd();
         sr.Close();
-        retStr = ret;
       }
       catch (WebException) {
         // As in the other Post methods, errors are rethrown to the caller.
@@ -255,8 +252,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
 
         // Only the method part and the boundary are written, so together they make up the whole
         // length.
-        long contentLength = methodData.Length + boundaryData.Length;
-        req.ContentLength = contentLength;
+        req.ContentLength = methodData.Length + boundaryData.Length;
 
         Stream httpReqStream = req.GetRequestStream();
         httpReqStream.Write(methodData, 0, methodData.Length);
@@ -271,9 +267,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         // Get response from WebServer
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
-        String ret = (sr.ReadToEnd());
+        retStr = sr.ReadToEnd();
         sr.Close();
-        retStr = ret;
       }
       catch (WebException) {
         throw;
@@ -311,8 +306,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         byte[] methodData = Encoding.UTF8.GetBytes(methodDataString);
         byte[] boundaryData = GetBoundaryBytes();
 
-        long contentLength = methodData.Length + boundaryData.Length;
-        req.ContentLength = contentLength;
+        req.ContentLength = methodData.Length + boundaryData.Length;
 
         Stream httpReqStream = req.GetRequestStream();
         httpReqStream.Write(methodData, 0, methodData.Length);
@@ -327,9 +321,8 @@ namespace Ixbeza.IEC61131.RMI.Modules {
         // Get response from WebServer
         StreamReader sr = new StreamReader(rsp.GetResponseStream());
 
-        String ret = (sr.ReadToEnd());
+        retStr = sr.ReadToEnd();
         sr.Close();
-        retStr = ret;
       }
       catch (WebException) {
         throw;
@@ -344,8 +337,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
     private byte[] GetBoundaryBytes() {
       // The boundary bytes are built from the name uploadButton and the value Upload for every
       // request in this class.
-      byte[] boundaryData = HttpUtility.GetBoundaryBytes("uploadButton", "Upload");
-      return boundaryData;
+      return HttpUtility.GetBoundaryBytes("uploadButton", "Upload");
     }
   }
 }

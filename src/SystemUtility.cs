@@ -61,7 +61,7 @@ namespace Ixbeza.IEC61131.RMI.Modules {
           // Get response from WebServer
           System.IO.StreamReader sr = new System.IO.StreamReader(rsp.GetResponseStream());
 
-          string ret = (sr.ReadToEnd());
+          string ret = sr.ReadToEnd();
           sr.Close();
 
           return ret;
