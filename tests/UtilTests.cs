@@ -1,7 +1,6 @@
 /*
- * The rules the jobs rest on that the job tests don't take: the publishers' first-handler and
- * last-handler events, the combined mask changing only when it differs, and Send on a lost
- * connection.
+ * Tests of the Util classes: the publishers' first-handler and last-handler events, the
+ * combined mask changing only when it differs, and Send on a lost connection.
  */
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,7 @@ using Ixbeza.IEC61131.RMI.Util;
 using Xunit;
 
 namespace Tests {
-  public class RuleTests {
+  public class UtilTests {
     private class OrComposer : MaskedPublisher<OutputEvent, UInt64>.IComposer {
       public UInt64 Compose(UInt64 m1, UInt64 m2) { return m1 | m2; }
       public bool Equals(UInt64 m1, UInt64 m2) { return m1 == m2; }

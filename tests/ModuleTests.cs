@@ -1,6 +1,6 @@
 /*
- * One test a job of the library: the real module classes through a real Connection against the
- * controller stand-in, started in-process on ports picked at run time with a fresh ROOT folder.
+ * Tests of the module classes through a real Connection against the controller stand-in,
+ * started in-process on ports picked at run time with a fresh ROOT folder.
  * The tests of one class run one at a time, so they share the stand-in's state.
  */
 using System;
@@ -30,43 +30,43 @@ namespace Tests {
     public Connection Connection;
   }
 
-  public class JobTests : IClassFixture<DeviceFixture> {
-    public JobTests(DeviceFixture f) {
-      f_ = f;
+  public class ModuleTests : IClassFixture<DeviceFixture> {
+    public ModuleTests(DeviceFixture fixture) {
+      fixture_ = fixture;
     }
 
     [Fact]
     public void ReadAnalogInputGivesTheValueOrTheDeviceError() {
-      AnalogInput ai = new AnalogInput(f_.Connection);
-      f_.Device.SetAnalogInput(3, 2.5);
+      AnalogInput ai = new AnalogInput(fixture_.Connection);
+      fixture_.Device.SetAnalogInput(3, 2.5);
       Assert.Equal(2.5, ai.ReadAnalogInput(3));
       Assert.Equal("no analog input 99", Assert.Throws<Exception>(() => ai.ReadAnalogInput(99)).Message);
     }
 
     [Fact]
     public void AnalogInputEventsReachEveryHandlerUntilTheLastIsRemoved() {
-      AnalogInput ai = new AnalogInput(f_.Connection);
+      AnalogInput ai = new AnalogInput(fixture_.Connection);
       BlockingCollection<String> got = new BlockingCollection<String>();
       Subscriber<AnalogInputEvent>.EventOccurred h1 = (s, e) => got.Add("h1 " + e.id + " " + e.val);
       Subscriber<AnalogInputEvent>.EventOccurred h2 = (s, e) => got.Add("h2 " + e.id + " " + e.val);
       ai.AddAnalogInputEventHandler(h1, 4);
       ai.AddAnalogInputEventHandler(h2, 4);
-      f_.Device.SetAnalogInput(4, 1.5);
+      fixture_.Device.SetAnalogInput(4, 1.5);
       Assert.Equal(new[] { "h1 4 1.5", "h2 4 1.5" }, Take(got, 2).OrderBy(x => x));
       ai.RemoveAnalogInputEventHandler(h1, 4);
-      f_.Device.SetAnalogInput(4, 2);
+      fixture_.Device.SetAnalogInput(4, 2);
       Assert.Equal(new[] { "h2 4 2" }, Take(got, 1));
       ai.RemoveAnalogInputEventHandler(h2, 4);
       // The device no longer holds the subscription, so a second unsubscribe is refused.
       AnalogInput.CommTypes.UnsubscribeAnalogInputEvent req = new AnalogInput.CommTypes.UnsubscribeAnalogInputEvent();
       req.id = 4;
       req.sub = "ai4Subscription";
-      Assert.IsType<MessageError>(f_.Connection.Send("AnalogInput", req, typeof(AckReply)));
+      Assert.IsType<MessageError>(fixture_.Connection.Send("AnalogInput", req, typeof(AckReply)));
     }
 
     [Fact]
     public void WriteChangesOnlyTheMaskedBits() {
-      LogicalOutput lo = new LogicalOutput(f_.Connection);
+      LogicalOutput lo = new LogicalOutput(fixture_.Connection);
       lo.Write(2, 0xF, 0xF);
       lo.Write(2, 0x2, 0x3);
       Assert.Equal(0xEUL, lo.Read(2));
@@ -74,7 +74,7 @@ namespace Tests {
 
     [Fact]
     public void OutputEventsFollowTheCombinedMaskAndReachOverlappingHandlers() {
-      LogicalOutput lo = new LogicalOutput(f_.Connection);
+      LogicalOutput lo = new LogicalOutput(fixture_.Connection);
       BlockingCollection<String> got = new BlockingCollection<String>();
       Subscriber<OutputEvent>.EventOccurred a = (s, e) => got.Add("a " + e.val + " " + e.mask);
       Subscriber<OutputEvent>.EventOccurred b = (s, e) => got.Add("b " + e.val + " " + e.mask);
@@ -95,8 +95,8 @@ namespace Tests {
     public void CreateArchiveSavesTheZipOfUserAndProcon() {
       Write("user/a.txt", "a");
       Write("procon/p.txt", "p");
-      String file = Path.Combine(f_.Root, "..", Path.GetRandomFileName() + ".zip");
-      new ArchiveUtility(f_.Connection).CreateArchive(file);
+      String file = Path.Combine(fixture_.Root, "..", Path.GetRandomFileName() + ".zip");
+      new ArchiveUtility(fixture_.Connection).CreateArchive(file);
       using (ZipArchive zip = ZipFile.OpenRead(file)) {
         Assert.Contains("user/a.txt", zip.Entries.Select(e => e.FullName));
         Assert.Contains("procon/p.txt", zip.Entries.Select(e => e.FullName));
@@ -109,7 +109,7 @@ namespace Tests {
 
     [Fact]
     public void InstallArchiveReplacesUserAndProconAndDeletesTheUpload() {
-      String file = Path.Combine(f_.Root, "..", Path.GetRandomFileName() + ".zip");
+      String file = Path.Combine(fixture_.Root, "..", Path.GetRandomFileName() + ".zip");
       using (ZipArchive zip = ZipFile.Open(file, ZipArchiveMode.Create)) {
         using (StreamWriter w = new StreamWriter(zip.CreateEntry("user/new.txt").Open())) {
           w.Write("new");
@@ -117,42 +117,42 @@ namespace Tests {
       }
       Write("user/old.txt", "old");
       Write("procon/old.txt", "old");
-      new ArchiveUtility(f_.Connection).InstallArchive(file);
-      Assert.Equal("new", File.ReadAllText(Path.Combine(f_.Root, "user/new.txt")));
-      Assert.False(File.Exists(Path.Combine(f_.Root, "user/old.txt")));
-      Assert.False(File.Exists(Path.Combine(f_.Root, "procon/old.txt")));
-      Assert.Empty(Directory.GetFiles(Path.Combine(f_.Root, "ramdisk/upload")));
+      new ArchiveUtility(fixture_.Connection).InstallArchive(file);
+      Assert.Equal("new", File.ReadAllText(Path.Combine(fixture_.Root, "user/new.txt")));
+      Assert.False(File.Exists(Path.Combine(fixture_.Root, "user/old.txt")));
+      Assert.False(File.Exists(Path.Combine(fixture_.Root, "procon/old.txt")));
+      Assert.Empty(Directory.GetFiles(Path.Combine(fixture_.Root, "ramdisk/upload")));
       File.WriteAllText(file, "not a zip");
-      Assert.Throws<WebException>(() => new ArchiveUtility(f_.Connection).InstallArchive(file));
+      Assert.Throws<WebException>(() => new ArchiveUtility(fixture_.Connection).InstallArchive(file));
     }
 
     [Fact]
     public void CleanArchiveUserDirectoryEmptiesIt() {
       Write("user/archives/a.zip", "a");
-      new ArchiveUtility(f_.Connection).CleanArchiveUserDirectory("user/archives");
-      Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(f_.Root, "user/archives")));
+      new ArchiveUtility(fixture_.Connection).CleanArchiveUserDirectory("user/archives");
+      Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(fixture_.Root, "user/archives")));
     }
 
     [Fact]
     public void DeleteRamdiskUserFilesDeletesOnlyThoseFiles() {
       Write("ramdisk/user/archives/a.zip", "a");
       Write("ramdisk/user/archives/b.zip", "b");
-      new ArchiveUtility(f_.Connection).DeleteRamdiskUserFiles("user/archives", new List<String> { "a.zip" });
-      Assert.Equal(new[] { "b.zip" }, Directory.GetFiles(Path.Combine(f_.Root, "ramdisk/user/archives")).Select(Path.GetFileName));
+      new ArchiveUtility(fixture_.Connection).DeleteRamdiskUserFiles("user/archives", new List<String> { "a.zip" });
+      Assert.Equal(new[] { "b.zip" }, Directory.GetFiles(Path.Combine(fixture_.Root, "ramdisk/user/archives")).Select(Path.GetFileName));
     }
 
     [Fact]
     public void InitializeSramSetsTheOutputsToZero() {
-      LogicalOutput lo = new LogicalOutput(f_.Connection);
+      LogicalOutput lo = new LogicalOutput(fixture_.Connection);
       lo.Write(9, 0x3, 0x3);
-      new SystemUtility(f_.Connection).InitializeSRAM();
+      new SystemUtility(fixture_.Connection).InitializeSRAM();
       Assert.Equal(0UL, lo.Read(9));
       Assert.Throws<WebException>(() => new SystemUtility(Answering(500, 5, "error")).InitializeSRAM());
     }
 
     private void Write(String path, String text) {
-      Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(f_.Root, path)));
-      File.WriteAllText(Path.Combine(f_.Root, path), text);
+      Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(fixture_.Root, path)));
+      File.WriteAllText(Path.Combine(fixture_.Root, path), text);
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ namespace Tests {
         t.Result.Response.OutputStream.Write(Encoding.ASCII.GetBytes(body));
         t.Result.Response.Abort();
       });
-      return new Connection("127.0.0.1:" + port, f_.Device.MessagePort);
+      return new Connection("127.0.0.1:" + port, fixture_.Device.MessagePort);
     }
 
     /// <summary>The next count items, waiting at most five seconds for each.</summary>
@@ -189,6 +189,6 @@ namespace Tests {
       return items;
     }
 
-    private DeviceFixture f_;
+    private DeviceFixture fixture_;
   }
 }
