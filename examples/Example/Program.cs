@@ -1,5 +1,5 @@
 /*
- * The example: runs one job of the library against a controller (or the stand-in in
+ * The example: runs one operation of the library against a controller (or the stand-in in
  * stubs/Controller) and prints what it gives.
  * Usage: Example HOST[:WEBPORT] MSGPORT COMMAND ARGS; numbers are decimal.
  */
@@ -27,51 +27,51 @@ namespace Example {
         LogicalOutput logicalOutput = new LogicalOutput(connection);
         ArchiveUtility archiveUtility = new ArchiveUtility(connection);
         SystemUtility systemUtility = new SystemUtility(connection);
-        String[] a = args.Skip(3).ToArray();
+        String[] operands = args.Skip(3).ToArray();
         switch (args[2]) {
         case "read-ai":
-          Console.WriteLine("analog input {0}: {1}", a[0], analogInput.ReadAnalogInput(UInt64.Parse(a[0])));
+          Console.WriteLine("analog input {0}: {1}", operands[0], analogInput.ReadAnalogInput(UInt64.Parse(operands[0])));
           break;
         case "watch-ai":
           Subscriber<AnalogInputEvent>.EventOccurred aiHandler = delegate(Object sender, AnalogInputEvent evt) {
             Console.WriteLine("analog input {0}: {1}", evt.id, evt.val);
           };
-          analogInput.AddAnalogInputEventHandler(aiHandler, UInt64.Parse(a[0]));
-          Console.WriteLine("watching analog input {0}; Enter ends", a[0]);
+          analogInput.AddAnalogInputEventHandler(aiHandler, UInt64.Parse(operands[0]));
+          Console.WriteLine("watching analog input {0}; Enter ends", operands[0]);
           Console.ReadLine();
-          analogInput.RemoveAnalogInputEventHandler(aiHandler, UInt64.Parse(a[0]));
+          analogInput.RemoveAnalogInputEventHandler(aiHandler, UInt64.Parse(operands[0]));
           break;
         case "read-lo":
-          Console.WriteLine("logical output {0}: {1}", a[0], logicalOutput.Read(UInt64.Parse(a[0])));
+          Console.WriteLine("logical output {0}: {1}", operands[0], logicalOutput.Read(UInt64.Parse(operands[0])));
           break;
         case "write-lo":
-          logicalOutput.Write(UInt64.Parse(a[0]), UInt64.Parse(a[1]), UInt64.Parse(a[2]));
-          Console.WriteLine("logical output {0}: {1}", a[0], logicalOutput.Read(UInt64.Parse(a[0])));
+          logicalOutput.Write(UInt64.Parse(operands[0]), UInt64.Parse(operands[1]), UInt64.Parse(operands[2]));
+          Console.WriteLine("logical output {0}: {1}", operands[0], logicalOutput.Read(UInt64.Parse(operands[0])));
           break;
         case "watch-lo":
           Subscriber<OutputEvent>.EventOccurred loHandler = delegate(Object sender, OutputEvent evt) {
             Console.WriteLine("logical output {0}: {1} (changed bits {2})", evt.id, evt.val, evt.mask);
           };
-          logicalOutput.AddOutputEventHandler(loHandler, UInt64.Parse(a[0]), UInt64.Parse(a[1]));
-          Console.WriteLine("watching logical output {0}, mask {1}; Enter ends", a[0], a[1]);
+          logicalOutput.AddOutputEventHandler(loHandler, UInt64.Parse(operands[0]), UInt64.Parse(operands[1]));
+          Console.WriteLine("watching logical output {0}, mask {1}; Enter ends", operands[0], operands[1]);
           Console.ReadLine();
-          logicalOutput.RemoveOutputEventHandler(loHandler, UInt64.Parse(a[0]), UInt64.Parse(a[1]));
+          logicalOutput.RemoveOutputEventHandler(loHandler, UInt64.Parse(operands[0]), UInt64.Parse(operands[1]));
           break;
         case "create-archive":
-          archiveUtility.CreateArchive(a[0]);
-          Console.WriteLine("archive saved to {0}", a[0]);
+          archiveUtility.CreateArchive(operands[0]);
+          Console.WriteLine("archive saved to {0}", operands[0]);
           break;
         case "install-archive":
-          archiveUtility.InstallArchive(a[0]);
-          Console.WriteLine("archive {0} installed", a[0]);
+          archiveUtility.InstallArchive(operands[0]);
+          Console.WriteLine("archive {0} installed", operands[0]);
           break;
         case "clean-dir":
-          archiveUtility.CleanArchiveUserDirectory(a[0]);
-          Console.WriteLine("{0} cleaned", a[0]);
+          archiveUtility.CleanArchiveUserDirectory(operands[0]);
+          Console.WriteLine("{0} cleaned", operands[0]);
           break;
         case "delete-files":
-          archiveUtility.DeleteRamdiskUserFiles(a[0], a.Skip(1).ToList());
-          Console.WriteLine("deleted from {0}: {1}", a[0], String.Join(" ", a.Skip(1)));
+          archiveUtility.DeleteRamdiskUserFiles(operands[0], operands.Skip(1).ToList());
+          Console.WriteLine("deleted from {0}: {1}", operands[0], String.Join(" ", operands.Skip(1)));
           break;
         case "init-sram":
           systemUtility.InitializeSRAM();
